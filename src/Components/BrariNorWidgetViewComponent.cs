@@ -53,7 +53,7 @@ namespace Nop.Plugin.Misc.BrariNor.Components
                 }
 
                 var baseUrl = string.IsNullOrWhiteSpace(settings.ApiBaseUrl)
-                    ? "https://chatbot-service.example"
+                    ? BrariNorDefaults.DefaultApiBaseUrl
                     : settings.ApiBaseUrl;
                 baseUrl = baseUrl.TrimEnd('/');
 

@@ -77,7 +77,7 @@ public class BrariNorAdminController : BasePluginController
     {
         url = (url ?? string.Empty).Trim().TrimEnd('/');
         if (url.Length == 0)
-            return "https://service.example";
+            return BrariNorDefaults.DefaultApiBaseUrl;
 
         if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
             && !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
