@@ -14,8 +14,7 @@ using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Events;
 using Nop.Services.Localization;
-using DefaultLogger = Nop.Services.Logging.DefaultLogger;
-using ILogger = Nop.Services.Logging.ILogger;
+using Nop.Services.Logging;
 using Nop.Services.Media;
 using Nop.Services.Messages;
 using Nop.Services.Plugins;
@@ -26,6 +25,7 @@ using Nop.Services.Stores;
 using Nop.Web;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Mvc.Routing;
+using ILogger = Nop.Services.Logging.ILogger;
 
 var builder = WebApplication.CreateBuilder(args);
 var address = builder.Configuration["urls"]?.Split(';')[0] ?? "http://127.0.0.1:5080";
