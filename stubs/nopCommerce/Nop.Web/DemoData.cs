@@ -23,6 +23,8 @@ public static class DemoData
 {
     public const int ProductCount = 55;
 
+    public static string Slug(string name) => Regex.Replace(name.ToLowerInvariant(), "[^a-z0-9]+", "-");
+
     public static async Task SeedAsync(IServiceProvider services, int port)
     {
         var data = services.GetRequiredService<NopDataStore>();
@@ -65,7 +67,7 @@ public static class DemoData
                 Published = i != 5,
                 UpdatedOnUtc = DateTime.UtcNow.AddDays(-1)
             });
-            var slug = Regex.Replace(name.ToLowerInvariant(), "[^a-z0-9]+", "-");
+            var slug = Slug(name);
             Add(new UrlRecord { EntityName = nameof(Product), EntityId = product.Id, Slug = slug });
             var picture = Add(new Picture { SeoFilename = slug, AltAttribute = name });
             Add(new ProductPicture { ProductId = product.Id, PictureId = picture.Id });

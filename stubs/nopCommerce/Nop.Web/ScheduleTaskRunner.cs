@@ -16,7 +16,7 @@ public class ScheduleTaskRunner(IServiceProvider services) : BackgroundService
             await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
             List<ScheduleTask> due;
             using (var scope = services.CreateScope())
-                due = scope.ServiceProvider.GetRequiredService<IRepository<ScheduleTask>>().Table.ToList()
+                due = scope.ServiceProvider.GetRequiredService<IRepository<ScheduleTask>>().Table
                     .Where(t => t.Enabled && DateTime.UtcNow - (t.LastStartUtc ?? t.LastEnabledUtc ?? DateTime.UtcNow) >= TimeSpan.FromSeconds(t.Seconds))
                     .ToList();
             foreach (var task in due)

@@ -154,7 +154,7 @@ public class HostController(
     {
         var product = new Product { Name = name, Price = price, UpdatedOnUtc = DateTime.UtcNow };
         await products.InsertAsync(product);
-        var slug = System.Text.RegularExpressions.Regex.Replace((name ?? "product").ToLowerInvariant(), "[^a-z0-9]+", "-") + "-" + product.Id;
+        var slug = DemoData.Slug(name ?? "product") + "-" + product.Id;
         await HttpContext.RequestServices.GetRequiredService<IRepository<UrlRecord>>()
             .InsertAsync(new UrlRecord { EntityName = nameof(Product), EntityId = product.Id, Slug = slug });
         return Json(new { id = product.Id });
