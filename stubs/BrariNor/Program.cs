@@ -95,7 +95,7 @@ public class BrariNorAccount
     public SortedDictionary<int, JsonNode> Orders { get; } = new();
 }
 
-/// <summary>Pair codes and the accounts that pairing created, keyed by API key.</summary>
+/// <summary>Pair codes and the accounts that pairing created, keyed by site id (the SHA-256 hex of the API key).</summary>
 public class BrariNorAccounts
 {
     public static readonly TimeSpan PairCodeLifetime = TimeSpan.FromMinutes(30);
@@ -125,24 +125,24 @@ public class BrariNorAccounts
                 ChatbotName = $"{(string.IsNullOrWhiteSpace(shopName) ? "Store" : shopName)} assistant",
                 SiteUrl = siteUrl
             };
-            _accounts[account.ApiKey] = account;
+            _accounts[Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(account.ApiKey)))] = account;
             return account;
         }
     }
 
     /// <summary>
-    /// The account of an issued key whose signature, the HMAC-SHA256 hex of "{timestamp}.{body}",
-    /// matches and whose timestamp is within 300 s; else null.
+    /// The account of a site id whose signature, the HMAC-SHA256 hex of "{timestamp}.{body}" with
+    /// the account's key, matches and whose timestamp is within 300 s; else null.
     /// </summary>
-    public BrariNorAccount Verify(string apiKey, string timestamp, string signature, string body)
+    public BrariNorAccount Verify(string site, string timestamp, string signature, string body)
     {
         BrariNorAccount account;
         lock (_pairCodes)
-            account = apiKey is null ? null : _accounts.GetValueOrDefault(apiKey);
+            account = site is null ? null : _accounts.GetValueOrDefault(site);
         if (account is null || signature is null || !long.TryParse(timestamp, out var seconds)
             || Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - seconds) > MaxSkewSeconds)
             return null;
-        var expected = HMACSHA256.HashData(Encoding.UTF8.GetBytes(apiKey), Encoding.UTF8.GetBytes(timestamp + "." + body));
+        var expected = HMACSHA256.HashData(Encoding.UTF8.GetBytes(account.ApiKey), Encoding.UTF8.GetBytes(timestamp + "." + body));
         var given = Encoding.ASCII.GetBytes(signature.Trim().ToLowerInvariant());
         return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Convert.ToHexStringLower(expected)), given) ? account : null;
     }

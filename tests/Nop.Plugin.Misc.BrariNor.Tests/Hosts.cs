@@ -115,6 +115,9 @@ public class StoreHost(Func<HttpMessageHandler> brariNor = null) : WebApplicatio
     public static string Sign(string key, string message)
         => Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(message)));
 
+    /// <summary>The site id a key's requests carry: the SHA-256 hex of the key.</summary>
+    public static string SiteId(string key) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
+
     public static async Task<JsonNode> JsonAsync(HttpClient client, string path) => JsonNode.Parse(await client.GetStringAsync(path));
 }
 
@@ -131,16 +134,16 @@ public class BrariNorService : WebApplicationFactory<brarinor::BrariNorAccounts>
 /// <summary>Records each request to BrariNor and answers it with the status given, or passes it on.</summary>
 public class RecordingHandler(HttpStatusCode status = HttpStatusCode.OK, Func<HttpMessageHandler> inner = null) : DelegatingHandler
 {
-    public List<(string Path, string ApiKey, JsonNode Body)> Requests { get; } = new();
+    public List<(string Path, string Site, JsonNode Body)> Requests { get; } = new();
 
     public IEnumerable<JsonNode> Bodies(string path) => Requests.Where(r => r.Path.EndsWith(path)).Select(r => r.Body);
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var body = await request.Content!.ReadAsStringAsync(ct);
-        request.Headers.TryGetValues("X-FenlaTro-Site", out var keys);
+        request.Headers.TryGetValues("X-FenlaTro-Site", out var sites);
         lock (Requests)
-            Requests.Add((request.RequestUri!.AbsolutePath, keys?.Single(), JsonNode.Parse(body)));
+            Requests.Add((request.RequestUri!.AbsolutePath, sites?.Single(), JsonNode.Parse(body)));
         if (inner is null)
             return new HttpResponseMessage(status) { Content = new StringContent("{}") };
         InnerHandler ??= inner();

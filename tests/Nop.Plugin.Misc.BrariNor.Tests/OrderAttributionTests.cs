@@ -54,9 +54,9 @@ public class OrderAttributionTests
 
         await host.RunAsync(sp => sp.GetRequiredService<BrariNorSyncTask>().ExecuteAsync());
 
-        var sent = brariNor.Requests.Where(r => r.Path.EndsWith("/orders")).ToDictionary(r => r.ApiKey, r => Rows(r.Body["orders"]).Select(o => o.Item1));
-        Assert.Equal([inStore1], sent["key-0"]);
-        Assert.Equal([inStore2], sent["key-2"]);
+        var sent = brariNor.Requests.Where(r => r.Path.EndsWith("/orders")).ToDictionary(r => r.Site, r => Rows(r.Body["orders"]).Select(o => o.Item1));
+        Assert.Equal([inStore1], sent[StoreHost.SiteId("key-0")]);
+        Assert.Equal([inStore2], sent[StoreHost.SiteId("key-2")]);
         Assert.Equal(0, OrderAttributionService.PendingCount);
     }
 

@@ -107,11 +107,11 @@ public class ProductSyncTests
 
         var report = await host.SyncAsync(s => s.RunTickAsync(CancellationToken.None));
 
-        var pushes = brariNor.Requests.Where(r => r.Path.EndsWith("/products")).ToDictionary(r => r.ApiKey, r => r.Body);
+        var pushes = brariNor.Requests.Where(r => r.Path.EndsWith("/products")).ToDictionary(r => r.Site, r => r.Body);
         // Product 3 is only in store 2: the configless connection sends it, store 1's does not.
-        Assert.Equal(new[] { 1, 3 }, Ids(pushes["key-0"], "products"));
-        Assert.Equal(new[] { 1 }, Ids(pushes["key-1"], "products"));
-        Assert.Equal(new[] { 10, 9 }, Ids(pushes["key-0"], "deletes"));
+        Assert.Equal(new[] { 1, 3 }, Ids(pushes[StoreHost.SiteId("key-0")], "products"));
+        Assert.Equal(new[] { 1 }, Ids(pushes[StoreHost.SiteId("key-1")], "products"));
+        Assert.Equal(new[] { 10, 9 }, Ids(pushes[StoreHost.SiteId("key-0")], "deletes"));
         Assert.Equal((3, 4, 0), (report.Pushed, report.Deleted, report.Failed));
         Assert.Equal(2, brariNor.Bodies("/heartbeat").Count());
     }

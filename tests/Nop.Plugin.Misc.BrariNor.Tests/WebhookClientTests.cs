@@ -33,6 +33,6 @@ public class WebhookClientTests
         Assert.Equal(ok, result.Ok);
         Assert.Equal((int)status, result.StatusCode);
         Assert.Equal(attempts, brariNor.Requests.Count);
-        Assert.All(brariNor.Requests, r => Assert.Equal("key", r.ApiKey));
+        Assert.All(brariNor.Requests, r => Assert.Equal(StoreHost.SiteId("key"), r.Site));
     }
 }
