@@ -102,6 +102,7 @@ public class ProductSyncService
             return report;
 
         var tickStartedUtc = DateTime.UtcNow;
+        var sweptToUtc = tickStartedUtc;
 
         // Drain BEFORE the DB sweep: anything that changes after this point lands in the next tick.
         var dirty = SyncState.DrainDirty();
@@ -113,12 +114,15 @@ public class ProductSyncService
             if (watermark.HasValue)
             {
                 var since = watermark.Value;
-                // Capped at 500 rows per tick.
+                // Capped at 500 rows per tick. A capped sweep moves the watermark only to the last
+                // time before its final row's, so the rows left, and any sharing that time, come next.
                 var recent = _productRepository.Table
                     .Where(p => p.UpdatedOnUtc > since)
                     .OrderBy(p => p.UpdatedOnUtc)
-                    .Select(p => new { p.Id, p.Deleted })
+                    .Select(p => new { p.Id, p.Deleted, p.UpdatedOnUtc })
                     .Take(500).ToList();
+                if (recent.Count == 500)
+                    sweptToUtc = recent.LastOrDefault(r => r.UpdatedOnUtc < recent[^1].UpdatedOnUtc)?.UpdatedOnUtc ?? recent[^1].UpdatedOnUtc;
                 foreach (var row in recent)
                 {
                     if (row.Deleted)
@@ -204,9 +208,9 @@ public class ProductSyncService
         {
             if (!anyFailure)
             {
-                // The watermark moves to the tick start, not to now, so rows edited while this
-                // tick was running are swept again next time.
-                s.DeltaWatermarkUtc = tickStartedUtc;
+                // The watermark moves to the tick start (or where a capped sweep stopped), not to
+                // now, so rows edited while this tick was running are swept again next time.
+                s.DeltaWatermarkUtc = sweptToUtc;
             }
             else if (s.DeltaWatermarkUtc == null)
             {

@@ -136,6 +136,29 @@ public class ProductSyncTests
     }
 
     [Fact]
+    public async Task Delta_sweep_past_its_cap_leaves_the_rest_for_the_next_tick()
+    {
+        var brariNor = new RecordingHandler();
+        using var host = new StoreHost(() => brariNor);
+        await host.PairAsync("key-0");
+        var since = DateTime.UtcNow.AddHours(-1);
+        await host.RunAsync(async sp =>
+        {
+            await sp.GetRequiredService<Nop.Services.Configuration.ISettingService>()
+                .SaveSettingAsync(new BrariNorSettings { DeltaWatermarkUtc = since }, x => x.DeltaWatermarkUtc);
+            for (var i = 1; i <= 600; i++)
+                await sp.GetRequiredService<IRepository<Product>>().InsertAsync(new Product { Name = "Imported " + i, UpdatedOnUtc = since.AddSeconds(i) });
+        });
+        // Edited out of band: no queued ids, the sweep alone finds them.
+        SyncState.DrainDirty();
+
+        await host.SyncAsync(s => s.RunTickAsync(CancellationToken.None));
+        await host.SyncAsync(s => s.RunTickAsync(CancellationToken.None));
+
+        Assert.Equal(Enumerable.Range(56, 600), brariNor.Bodies("/products").SelectMany(b => Ids(b, "products")).Distinct().Order());
+    }
+
+    [Fact]
     public async Task Push_stops_its_remaining_batches_on_401()
     {
         var brariNor = new RecordingHandler(HttpStatusCode.Unauthorized);
