@@ -1,7 +1,7 @@
 namespace Nop.Plugin.Misc.BrariNor.Domain;
 
 /// <summary>
-/// Outcome of one sync run: counts of products pushed, deletes sent and products that failed.
+/// Outcome of one sync run: counts of products pushed, deletes sent and products or deletes that failed.
 /// </summary>
 public class SyncReport
 {

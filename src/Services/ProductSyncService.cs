@@ -392,9 +392,9 @@ public class ProductSyncService
         {
             if (ct.IsCancellationRequested)
             {
-                // Batches not sent because of cancellation count as failed, so callers requeue or
-                // report them.
-                report.Failed += batches.Skip(b).Sum(x => x.Count);
+                // Batches not sent because of cancellation count as failed, deletes of the first
+                // batch included, so callers requeue or report them.
+                report.Failed += batches.Skip(b).Sum(x => x.Count) + (b == 0 ? deletedIds?.Count ?? 0 : 0);
                 break;
             }
 
@@ -429,7 +429,8 @@ public class ProductSyncService
             }
             else
             {
-                report.Failed += serialized.Count;
+                // Unsent deletes count as failed too, so a deletes-only push is requeued.
+                report.Failed += serialized.Count + (deletes?.Count ?? 0);
                 await SaveStateAsync(s =>
                 {
                     s.LastError = "products: " + result.Error;

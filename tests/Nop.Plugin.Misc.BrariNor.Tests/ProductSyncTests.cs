@@ -129,10 +129,15 @@ public class ProductSyncTests
 
         var report = await host.SyncAsync(s => s.RunTickAsync(CancellationToken.None));
 
-        Assert.Equal(1, report.Failed);
+        Assert.Equal(2, report.Failed);
         Assert.Equal(new[] { 1 }, SyncState.DrainDirty());
         Assert.Equal(new[] { 2 }, SyncState.DrainDeleted());
         Assert.Equal("products: HTTP 500", (await host.SettingsAsync()).LastError);
+
+        // A tick with deletes alone is requeued as well.
+        SyncState.MarkDeleted(3);
+        await host.SyncAsync(s => s.RunTickAsync(CancellationToken.None));
+        Assert.Equal(new[] { 3 }, SyncState.DrainDeleted());
     }
 
     [Fact]
