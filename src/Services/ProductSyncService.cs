@@ -188,6 +188,7 @@ public class ProductSyncService
         }
 
         // Continue a pending full catalogue pass, bounded to half the task interval.
+        var tickPushed = report.Pushed;
         if (global.FullSyncNextPage >= 0)
         {
             // The budget is half the task's interval in seconds, read from the third tuple item,
@@ -220,7 +221,8 @@ public class ProductSyncService
             if (report.Pushed > 0 || report.Deleted > 0)
             {
                 s.LastSyncUtc = DateTime.UtcNow;
-                s.ProductsSynced += report.Pushed; // cumulative count of items pushed up
+                // A resumed full pass has already counted its own pushes.
+                s.ProductsSynced += tickPushed; // cumulative count of items pushed up
             }
         });
         if (global.LogSyncMessages && (report.Pushed > 0 || report.Deleted > 0 || report.Failed > 0))
