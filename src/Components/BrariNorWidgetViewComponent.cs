@@ -59,7 +59,7 @@ namespace Nop.Plugin.Misc.BrariNor.Components
 
                 var encoder = System.Text.Encodings.Web.HtmlEncoder.Default;
                 var tag = "<script src=\"" + encoder.Encode(baseUrl + "/widget.js")
-                    + "\" data-key=\"" + encoder.Encode(settings.ApiKey)
+                    + "\" data-key=\"" + encoder.Encode(WebhookClient.SiteId(settings.ApiKey))
                     + "\" data-chatbot=\"" + encoder.Encode(settings.ChatbotSlug)
                     + "\" data-platform=\"nopcommerce\" defer></script>";
 

@@ -47,15 +47,19 @@ public class WebhookClient
         // The signed message is the Unix timestamp in seconds, a dot and the exact JSON body,
         // hex-encoded lowercase.
         var signature = ComputeHmacSha256Hex(apiKey, timestamp + "." + body);
-        // The site is named by the SHA-256 hex of its key, so the key itself never goes out.
-        var site = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(apiKey)));
         return await SendAsync(url, body, req =>
         {
-            req.Headers.TryAddWithoutValidation("X-FenlaTro-Site", site);
+            req.Headers.TryAddWithoutValidation("X-FenlaTro-Site", SiteId(apiKey));
             req.Headers.TryAddWithoutValidation("X-FenlaTro-Timestamp", timestamp);
             req.Headers.TryAddWithoutValidation("X-FenlaTro-Signature", signature);
         }, ct);
     }
+
+    /// <summary>
+    /// The site's public id, the SHA-256 hex of its key: requests and the storefront name the site
+    /// by it, so the key itself never goes out.
+    /// </summary>
+    public static string SiteId(string apiKey) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(apiKey)));
 
     public Task<WebhookResult> PostAsync(string url, object payload, CancellationToken ct = default)
         => SendAsync(url, Serialize(payload), null, ct);

@@ -94,7 +94,7 @@ public class StoreHostTests
         Assert.DoesNotContain("<script", await browser.GetStringAsync("/"));
 
         await host.PairAsync("key-0");
-        Assert.Contains("<script src=\"http://localhost:5090/widget.js\" data-key=\"key-0\" data-chatbot=\"bot-key-0\"", await browser.GetStringAsync("/"));
+        Assert.Contains($"<script src=\"http://localhost:5090/widget.js\" data-key=\"{StoreHost.SiteId("key-0")}\" data-chatbot=\"bot-key-0\"", await browser.GetStringAsync("/"));
 
         await host.RunAsync(async sp =>
         {
