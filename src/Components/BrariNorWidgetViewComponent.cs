@@ -58,7 +58,7 @@ namespace Nop.Plugin.Misc.BrariNor.Components
                 baseUrl = baseUrl.TrimEnd('/');
 
                 var encoder = System.Text.Encodings.Web.HtmlEncoder.Default;
-                var tag = "<script src=\"" + encoder.Encode(baseUrl + "/widget.js")
+                var tag = "<script src=\"" + encoder.Encode(baseUrl + BrariNorDefaults.WidgetScriptPath)
                     + "\" data-key=\"" + encoder.Encode(WebhookClient.SiteId(settings.ApiKey))
                     + "\" data-chatbot=\"" + encoder.Encode(settings.ChatbotSlug)
                     + "\" data-platform=\"nopcommerce\" defer></script>";

@@ -65,13 +65,13 @@ public class BrariNorAdminController : BasePluginController
     }
 
     private Task<bool> AuthorizedAsync()
-        => _permissionService.AuthorizeAsync("ManagePlugins");
+        => _permissionService.AuthorizeAsync(BrariNorDefaults.ManagePluginsPermission);
 
     /// <summary>
     /// Every resource key is prefixed, so callers pass only the suffix, for example
     /// "Settings.Saved".
     /// </summary>
-    private Task<string> T(string key) => _localizationService.GetResourceAsync($"Plugins.Misc.BrariNor.{key}");
+    private Task<string> T(string key) => _localizationService.GetResourceAsync($"{BrariNorDefaults.LocalePrefix}.{key}");
 
     private static string NormalizeBaseUrl(string url)
     {
@@ -125,7 +125,7 @@ public class BrariNorAdminController : BasePluginController
             OrderLookupEnabled = settings.OrderLookupEnabled,
             DisableForUsersNotAcceptingCookieConsent = settings.DisableForUsersNotAcceptingCookieConsent,
             LogSyncMessages = global.LogSyncMessages,
-            PluginVersion = "2.1.2",
+            PluginVersion = BrariNorDefaults.PluginVersion,
             NopVersion = "4.60.6",
             SyncTaskEnabled = task?.Enabled ?? false,
             LastSyncUtc = global.LastSyncUtc,
@@ -237,13 +237,13 @@ public class BrariNorAdminController : BasePluginController
         var apiBase = NormalizeBaseUrl(string.IsNullOrWhiteSpace(model.ApiBaseUrl) ? global.ApiBaseUrl : model.ApiBaseUrl);
 
         // Trade the pairing code for a key.
-        var result = await _webhookClient.PostAsync(apiBase + "/api/v1/nopcommerce/pair", new
+        var result = await _webhookClient.PostAsync(apiBase + BrariNorDefaults.PairEndpoint, new
         {
             pair_code = code,
             site_url = (store?.Url ?? _webHelper.GetStoreLocation()).TrimEnd('/'),
             shop_name = store?.Name,
             nop_version = "4.60.6",
-            plugin_version = "2.1.2",
+            plugin_version = BrariNorDefaults.PluginVersion,
         });
 
         string apiKey = null, chatbotSlug = null, connectedName = null;

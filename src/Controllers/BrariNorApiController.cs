@@ -49,7 +49,7 @@ namespace Nop.Plugin.Misc.BrariNor.Controllers
                 {
                     success = true,
                     platform = "nopcommerce",
-                    pluginVersion = "2.1.2",
+                    pluginVersion = BrariNorDefaults.PluginVersion,
                     platformApiVersion = "4.60.6",
                     configured = conn.IsConfigured,
                     chatbot = conn.IsConfigured ? conn.Settings.ChatbotSlug : null,
@@ -82,7 +82,7 @@ namespace Nop.Plugin.Misc.BrariNor.Controllers
                 var bucket = RateBuckets.AddOrUpdate(store.Id,
                     _ => (minute, 1),
                     (_, prev) => prev.Minute == minute ? (minute, prev.Count + 1) : (minute, 1));
-                if (bucket.Count > 30)
+                if (bucket.Count > BrariNorDefaults.OrderLookupsPerMinute)
                     return StatusCode(429, new { success = false, error = "rate_limited" });
 
                 string rawBody;
@@ -94,7 +94,7 @@ namespace Nop.Plugin.Misc.BrariNor.Controllers
                 string timestamp = Request.Headers["X-FenlaTro-Timestamp"].ToString();
                 string signature = Request.Headers["X-FenlaTro-Signature"].ToString();
                 bool timestampOk = long.TryParse(timestamp, out var ts)
-                    && Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ts) <= 300;
+                    && Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ts) <= BrariNorDefaults.MaxSignatureSkewSeconds;
                 if (!timestampOk || !WebhookClient.VerifySignature(conn.Settings.ApiKey, timestamp, rawBody, signature))
                     return StatusCode(401, new { success = false, error = "unauthorized" });
 
@@ -164,7 +164,7 @@ namespace Nop.Plugin.Misc.BrariNor.Controllers
                 var timestamp = Request.Headers["X-FenlaTro-Timestamp"].ToString();
                 var signature = Request.Headers["X-FenlaTro-Signature"].ToString();
                 var timestampOk = long.TryParse(timestamp, out var ts)
-                    && Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ts) <= 300;
+                    && Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ts) <= BrariNorDefaults.MaxSignatureSkewSeconds;
                 if (!timestampOk || !WebhookClient.VerifySignature(conn.Settings.ApiKey, timestamp, rawBody, signature))
                     return StatusCode(401, new { success = false, error = "unauthorized" });
 

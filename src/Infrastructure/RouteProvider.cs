@@ -15,26 +15,26 @@ public class RouteProvider : IRouteProvider
         // The admin page sits in the Admin area so that AuthorizeAdmin and the admin layout apply
         // to it.
         endpointRouteBuilder.MapControllerRoute(
-            name: "Plugin.Misc.BrariNor.Configure",
+            name: BrariNorDefaults.ConfigurationRouteName,
             pattern: "Admin/BrariNor/Configure",
             defaults: new { controller = "BrariNorAdmin", action = "Configure", area = "Admin" });
 
         // These three routes are public and carry no admin area; any access check has to happen
         // inside BrariNorApi.
         endpointRouteBuilder.MapControllerRoute(
-            name: "Plugin.Misc.BrariNor.Api.OrderLookup",
+            name: BrariNorDefaults.OrderLookupRouteName,
             pattern: "brarinor/api/order-lookup",
             defaults: new { controller = "BrariNorApi", action = "OrderLookup" });
 
         endpointRouteBuilder.MapControllerRoute(
-            name: "Plugin.Misc.BrariNor.Api.Status",
+            name: BrariNorDefaults.StatusRouteName,
             pattern: "brarinor/api/status",
             defaults: new { controller = "BrariNorApi", action = "Status" });
 
         // Patterns are lowercase and fixed, and BuildModelAsync builds the order-lookup URL from
         // the same literal, so a rename must change both.
         endpointRouteBuilder.MapControllerRoute(
-            name: "Plugin.Misc.BrariNor.Api.OrdersSince",
+            name: BrariNorDefaults.OrdersSinceRouteName,
             pattern: "brarinor/api/orders-since",
             defaults: new { controller = "BrariNorApi", action = "OrdersSince" });
     }

@@ -33,7 +33,7 @@ namespace Nop.Plugin.Misc.BrariNor.Services;
 /// </summary>
 public class ProductSyncService
 {
-    private const int BatchSize = 50;
+    private const int BatchSize = BrariNorDefaults.SyncBatchSize;
 
     private readonly WebhookClient _webhookClient;
     private readonly ISettingService _settingService;
@@ -191,9 +191,9 @@ public class ProductSyncService
         var tickPushed = report.Pushed;
         if (global.FullSyncNextPage >= 0)
         {
-            // The budget is half the task's interval in seconds, read from the third tuple item,
-            // so a resumed full pass leaves room in the tick for heartbeats and state saving.
-            var full = await RunFullSyncAsync(TimeSpan.FromSeconds(BrariNorDefaults.SyncTask.Item3 / 2), ct);
+            // The budget is half the task's interval in seconds, so a resumed full pass leaves room
+            // in the tick for heartbeats and state saving.
+            var full = await RunFullSyncAsync(TimeSpan.FromSeconds(BrariNorDefaults.SyncTask.Seconds / 2), ct);
             report.Pushed += full.Pushed;
             report.Failed += full.Failed;
             report.FullSyncPending = full.FullSyncPending;
@@ -274,7 +274,7 @@ public class ProductSyncService
                 {
                     // Each connection pages its own store's catalogue, so page counts differ; the
                     // loop ends only when every connection has reached its last page.
-                    var paged = await _productService.SearchProductsAsync(pageIndex: page, pageSize: 50,
+                    var paged = await _productService.SearchProductsAsync(pageIndex: page, pageSize: BatchSize,
                         storeId: conn.StoreId, showHidden: true);
                     if (paged.Count > 0)
                     {
@@ -352,7 +352,7 @@ public class ProductSyncService
     public async Task<WebhookResult> HeartbeatAsync(Connection conn, CancellationToken ct)
     {
         var result = await _webhookClient.PostSignedAsync(
-            conn.ApiBase + "/api/v1/nopcommerce/heartbeat",
+            conn.ApiBase + BrariNorDefaults.HeartbeatEndpoint,
             new { store = await BuildShopMetaAsync(conn), queueDepth = SyncState.PendingCount },
             conn.Settings.ApiKey, ct);
 
@@ -379,7 +379,7 @@ public class ProductSyncService
     private async Task<SyncReport> PushAsync(Connection conn, IList<Product> products, IList<int>? deletedIds, CancellationToken ct)
     {
         var report = new SyncReport();
-        var url = conn.ApiBase + "/api/v1/nopcommerce/products";
+        var url = conn.ApiBase + BrariNorDefaults.ProductsEndpoint;
         var shop = await BuildShopMetaAsync(conn);
 
         var batches = new List<List<Product>>();
@@ -464,7 +464,7 @@ public class ProductSyncService
             name = conn.Store?.Name,
             currency = currency?.CurrencyCode,   // primary store currency, e.g. "EUR"
             platform = "4.60.6",
-            pluginVersion = "2.1.2",
+            pluginVersion = BrariNorDefaults.PluginVersion,
             storeId = conn.StoreId,
         };
     }

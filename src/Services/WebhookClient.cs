@@ -76,8 +76,8 @@ public class WebhookClient
             {
                 using var req = new HttpRequestMessage(HttpMethod.Post, url);
                 req.Content = new StringContent(rawBody, Encoding.UTF8, "application/json");
-                req.Headers.TryAddWithoutValidation("User-Agent", "BrariNor-nopCommerce/2.1.2");
-                req.Headers.TryAddWithoutValidation("X-FenlaTro-Plugin-Version", "2.1.2");
+                req.Headers.TryAddWithoutValidation("User-Agent", "BrariNor-nopCommerce/" + BrariNorDefaults.PluginVersion);
+                req.Headers.TryAddWithoutValidation("X-FenlaTro-Plugin-Version", BrariNorDefaults.PluginVersion);
                 decorate?.Invoke(req);
 
                 using var resp = await _httpClient.SendAsync(req, ct);
