@@ -21,7 +21,7 @@ namespace Nop.Plugin.Misc.BrariNor.Services;
 /// Serialises nopCommerce products and pushes them to each configured connection.
 ///
 /// Entry points:
-///   - RunTickAsync()        → one call of the scheduled "Sync products" task. Drains the
+///   - RunTickAsync()        → one call of the scheduled "BrariNor synchronization" task. Drains the
 ///                             dirty/deleted id queues plus an UpdatedOnUtc delta sweep, continues
 ///                             a pending full sync and sends heartbeats when they are due.
 ///   - RunFullSyncAsync()    → resumable full catalogue push. Walks pages from a persisted
@@ -82,7 +82,7 @@ public class ProductSyncService
     }
 
     // ------------------------------------------------------------------
-    // Incremental sync — runs on every tick of the "Sync products" task.
+    // Incremental sync — runs on every tick of the "BrariNor synchronization" task.
     //
     // Sweeps into one push, per connection:
     //   1. Changes   — product ids queued in SyncState.
