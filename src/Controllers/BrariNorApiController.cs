@@ -77,8 +77,7 @@ namespace Nop.Plugin.Misc.BrariNor.Controllers
                 if (!conn.IsConfigured || !conn.Settings.OrderLookupEnabled)
                     return StatusCode(403, new { success = false, error = "capability_disabled" });
 
-                var nowForRate = DateTimeOffset.UtcNow;
-                var minute = nowForRate.ToUnixTimeSeconds() / 60;
+                var minute = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60;
                 var bucket = RateBuckets.AddOrUpdate(store.Id,
                     _ => (minute, 1),
                     (_, prev) => prev.Minute == minute ? (minute, prev.Count + 1) : (minute, 1));

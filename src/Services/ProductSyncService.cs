@@ -252,8 +252,7 @@ public class ProductSyncService
         try
         {
             var global = await _settingService.LoadSettingAsync<BrariNorSettings>();
-            var allConns = await _connections.GetConnectionsAsync();
-            var conns = allConns.Where(c => c.IsConfigured && c.Settings.ProductSyncEnabled).ToList();
+            var conns = (await _connections.GetConnectionsAsync()).Where(c => c.IsConfigured && c.Settings.ProductSyncEnabled).ToList();
             if (conns.Count == 0)
             {
                 // Nothing to push: clear the pending cursor.
