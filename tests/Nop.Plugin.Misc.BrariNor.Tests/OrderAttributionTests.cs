@@ -6,14 +6,14 @@ using Nop.Plugin.Misc.BrariNor.Services;
 
 namespace Nop.Plugin.Misc.BrariNor.Tests;
 
-/// <summary>J12, J14 and J15's attribution flush.</summary>
+/// <summary>Attribution capture, the orders-since API and the scheduled flush of queued orders.</summary>
 public class OrderAttributionTests
 {
     private static IEnumerable<(int, string)> Rows(JsonNode orders)
         => orders.AsArray().Select(o => ((int)o["orderId"], (string)o["conversationId"]));
 
     [Fact]
-    public async Task J14_placed_order_is_queued_and_only_a_conv_cookie_is_remembered()
+    public async Task Placed_order_is_queued_and_only_a_conv_cookie_is_remembered()
     {
         using var host = new StoreHost();
 
@@ -26,7 +26,7 @@ public class OrderAttributionTests
     }
 
     [Fact]
-    public async Task J15_run_now_reports_queued_orders_with_their_conversation()
+    public async Task Run_now_reports_queued_orders_with_their_conversation()
     {
         using var brariNor = new BrariNorService();
         using var host = new StoreHost(() => brariNor.Server.CreateHandler());
@@ -82,7 +82,7 @@ public class OrderAttributionTests
     }
 
     [Fact]
-    public async Task J12_orders_since_lists_the_store_orders_for_signed_calls()
+    public async Task Orders_since_lists_the_store_orders_for_signed_calls()
     {
         using var host = new StoreHost();
         await host.PairAsync("key-0");

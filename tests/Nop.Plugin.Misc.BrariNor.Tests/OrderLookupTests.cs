@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace Nop.Plugin.Misc.BrariNor.Tests;
 
-/// <summary>J11: the signed order-lookup API over the seeded orders (#1 and #2 of ada@example.com in store 1, #3 in store 2).</summary>
+/// <summary>The signed order-lookup API over the seeded orders (#1 and #2 of ada@example.com in store 1, #3 in store 2).</summary>
 public class OrderLookupTests
 {
     private const string Key = "key-0";
@@ -16,7 +16,7 @@ public class OrderLookupTests
     }
 
     [Fact]
-    public async Task J11_lookup_shares_status_dates_items_and_tracking_only_and_the_invoice()
+    public async Task Lookup_shares_status_dates_items_and_tracking_only_and_the_invoice()
     {
         using var host = new StoreHost();
         await host.PairAsync(Key);

@@ -7,13 +7,13 @@ using Nop.Plugin.Misc.BrariNor.Services;
 
 namespace Nop.Plugin.Misc.BrariNor.Tests;
 
-/// <summary>J5, J7, J8 and J15 against the BrariNor replacement, and the rules of ProductSyncService.</summary>
+/// <summary>Connect, sync all, test connection and the scheduled sync against the BrariNor replacement, and the rules of ProductSyncService.</summary>
 public class ProductSyncTests
 {
     private static IEnumerable<int> Ids(JsonNode body, string list) => body[list]?.AsArray().Select(n => n is JsonObject ? (int)n["id"] : (int)n) ?? [];
 
     [Fact]
-    public async Task J5_connect_exchanges_the_pair_code_and_pushes_the_catalogue()
+    public async Task Connect_exchanges_the_pair_code_and_pushes_the_catalogue()
     {
         using var brariNor = new BrariNorService();
         using var host = new StoreHost(() => brariNor.Server.CreateHandler());
@@ -36,7 +36,7 @@ public class ProductSyncTests
     }
 
     [Fact]
-    public async Task J7_sync_all_pushes_every_product_in_batches_of_fifty_once_connected()
+    public async Task Sync_all_pushes_every_product_in_batches_of_fifty_once_connected()
     {
         var brariNor = new RecordingHandler();
         using var host = new StoreHost(() => brariNor);
@@ -52,7 +52,7 @@ public class ProductSyncTests
     }
 
     [Fact]
-    public async Task J8_test_connection_reports_the_heartbeat()
+    public async Task Test_connection_reports_the_heartbeat()
     {
         using var brariNor = new BrariNorService();
         using var host = new StoreHost(() => brariNor.Server.CreateHandler());
@@ -65,7 +65,7 @@ public class ProductSyncTests
     }
 
     [Fact]
-    public async Task J8_test_connection_reports_a_failed_heartbeat()
+    public async Task Test_connection_reports_a_failed_heartbeat()
     {
         using var host = new StoreHost(() => new RecordingHandler(HttpStatusCode.BadGateway));
         await host.PairAsync("key-0");
@@ -75,7 +75,7 @@ public class ProductSyncTests
     }
 
     [Fact]
-    public async Task J15_run_now_pushes_edits_and_deletes_to_the_service()
+    public async Task Run_now_pushes_edits_and_deletes_to_the_service()
     {
         using var brariNor = new BrariNorService();
         using var host = new StoreHost(() => brariNor.Server.CreateHandler());

@@ -7,7 +7,7 @@ using Nop.Services.ScheduleTasks;
 
 namespace Nop.Plugin.Misc.BrariNor.Tests;
 
-/// <summary>The jobs that start in the store host: J1, J2, J3/J4, J6, J9, J13.</summary>
+/// <summary>What starts in the store host: install, admin menu, configure and save, disconnect, widget and catalogue change tracking.</summary>
 public class StoreHostTests
 {
     private static Task<(bool Task, bool Widget, bool Settings, string Resource)> InstalledPartsAsync(StoreHost host) => host.RunAsync(async sp =>
@@ -20,7 +20,7 @@ public class StoreHostTests
     });
 
     [Fact]
-    public async Task J1_install_adds_task_widget_settings_and_resources_and_uninstall_removes_them()
+    public async Task Install_adds_task_widget_settings_and_resources_and_uninstall_removes_them()
     {
         using var host = new StoreHost();
         var browser = host.Browser();
@@ -35,7 +35,7 @@ public class StoreHostTests
     }
 
     [Fact]
-    public async Task J2_admin_menu_lists_BrariNor_under_third_party_plugins()
+    public async Task Admin_menu_lists_BrariNor_under_third_party_plugins()
     {
         using var host = new StoreHost();
 
@@ -45,7 +45,7 @@ public class StoreHostTests
     }
 
     [Fact]
-    public async Task J3_J4_configure_page_shows_status_and_saves_a_store_override()
+    public async Task Configure_page_shows_status_and_saves_a_store_override()
     {
         using var host = new StoreHost();
         var browser = host.Browser();
@@ -74,7 +74,7 @@ public class StoreHostTests
     }
 
     [Fact]
-    public async Task J6_disconnect_clears_the_connection()
+    public async Task Disconnect_clears_the_connection()
     {
         using var host = new StoreHost();
         await host.PairAsync("key-0");
@@ -87,7 +87,7 @@ public class StoreHostTests
     }
 
     [Fact]
-    public async Task J9_widget_shows_only_when_enabled_connected_and_consented()
+    public async Task Widget_shows_only_when_enabled_connected_and_consented()
     {
         using var host = new StoreHost();
         var browser = host.Browser();
@@ -115,7 +115,7 @@ public class StoreHostTests
     }
 
     [Fact]
-    public async Task J13_catalogue_changes_queue_the_product()
+    public async Task Catalogue_changes_queue_the_product()
     {
         using var host = new StoreHost();
         var browser = host.Browser();
