@@ -509,11 +509,11 @@ public class ProductSyncService
                                       && p.BackorderMode != BackorderMode.NoBackorders));
 
         var desc = StripHtml(p.ShortDescription);
-        var desc2 = StripHtml(p.FullDescription);
+        var fullDescription = StripHtml(p.FullDescription);
         // Short and full descriptions are joined and cut to 4000 characters; either one alone is
         // used when the other is empty.
-        if (!string.IsNullOrEmpty(desc2))
-            desc = string.IsNullOrEmpty(desc) ? Cap(desc2, 4000) : Cap(desc + " " + desc2, 4000);
+        if (!string.IsNullOrEmpty(fullDescription))
+            desc = string.IsNullOrEmpty(desc) ? Cap(fullDescription, 4000) : Cap(desc + " " + fullDescription, 4000);
 
         return new
         {
