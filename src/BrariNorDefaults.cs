@@ -83,7 +83,7 @@ public static class BrariNorDefaults
     public static TimeSpan RequestTimeout => TimeSpan.FromSeconds(15);
 
     /// <summary>
-    /// How long the Apply-config button stays allowed to run a full catalog
+    /// How long the Connect and Sync all buttons stay allowed to run a full catalog
     /// sync inline.
     /// </summary>
     public static TimeSpan InlineFullSyncBudget => TimeSpan.FromSeconds(40);
